@@ -7,7 +7,7 @@ using BepInEx.Configuration;
 using ZalraRia.Keel.Catalog;
 using ZalraRia.Keel.Config;
 using ZalraRia.Keel.Integration;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -35,7 +35,7 @@ public static class KeelCatalog
     private static readonly Dictionary<string, float> vanillaRudderSpeed = new(StringComparer.Ordinal);
     private static readonly Dictionary<ConfigEntryBase, KeelShip> watched = new();
     private static readonly HashSet<KeelShip> dirty = new();
-    private static MeadworksLog? log;
+    private static CyribexLog? log;
     private static ConfigFile? file;
     private static bool created;
     private static bool hammerDirty;
@@ -62,10 +62,10 @@ public static class KeelCatalog
     /// <summary>Number of ships built.</summary>
     public static int Count => built.Count;
 
-    public static bool Active => KeelModules.Active(KeelModule.Ships);
-    private static bool SteppedAside => KeelModules.StepAside.SteppedAside(KeelModule.Ships);
+    public static bool Active => KeelModules.Active(KeelModule.Catalog);
+    private static bool SteppedAside => KeelModules.StepAside.SteppedAside(KeelModule.Catalog);
 
-    public static void Initialize(MeadworksLog logger)
+    public static void Initialize(CyribexLog logger)
     {
         log = logger;
         PrefabManager.OnVanillaPrefabsAvailable += OnVanillaPrefabs;
@@ -119,7 +119,7 @@ public static class KeelCatalog
         if (!created || SteppedAside) return;
 
         var active = Active;
-        var generation = ZalraRia.Meadworks.Crucible.Plugin.Session.Generation;
+        var generation = ZalraRia.Cyribex.Crucible.Plugin.Session.Generation;
         if (lastActive != active || generation != lastGeneration)
         {
             lastActive = active;
@@ -374,8 +374,8 @@ public static class KeelCatalog
         if (!byPrefab.ContainsKey(Utils.GetPrefabName(ship.gameObject)) &&
             !Plugin.Settings.Get(KeelSettings.Display.NameVanillaShips)) return "";
         var piece = ship.GetComponent<Piece>();
-        return piece == null || Localization.instance is null
-            ? "" : Localization.instance.Localize(piece.m_name);
+        return piece == null || global::Localization.instance is null
+            ? "" : global::Localization.instance.Localize(piece.m_name);
     }
 
     /// <summary>Names the hold after its ship, or gives it back the prefab's own name.</summary>
@@ -488,10 +488,10 @@ internal static class RudderText
     {
         try
         {
-            if (controls == null || string.IsNullOrEmpty(text) || Localization.instance is null) return;
+            if (controls == null || string.IsNullOrEmpty(text) || global::Localization.instance is null) return;
             var name = KeelCatalog.ShipName(controls.m_ship);
             if (name.Length == 0) return;
-            var rudder = Localization.instance.Localize(controls.m_hoverText);
+            var rudder = global::Localization.instance.Localize(controls.m_hoverText);
             if (string.IsNullOrEmpty(rudder) || !text.Contains(rudder)) return;
             text = text.Replace(rudder, KeelText.Format("rudder_use", name));
         }

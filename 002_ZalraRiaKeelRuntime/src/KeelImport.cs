@@ -164,11 +164,11 @@ namespace ZalraRia.Keel.Runtime
 
         private static string NativeText(ShipImportValue value)
         {
-            if (value.Unit == ShipImportUnit.Native)
+            if (value.Unit == ShipImportUnit.Absolute)
             { return value.Text; }
             ShipType hull = ShipCatalog.All.Single(t => t.Prefab == value.Prefab);
             float native;
-            if (!(value.Unit == ShipImportUnit.SetPoints
+            if (!(value.Unit == ShipImportUnit.BaseHullSpeedRatio
                 ? KeelCatalog.TryVanillaSailForce(hull.BaseHull, out native)
                 : KeelCatalog.TryVanillaRudderSpeed(hull.BaseHull, out native)))
             { throw new InvalidOperationException("Vanilla hull facts are not ready for " + value.Source + "; preview after the game prefabs load."); }

@@ -66,10 +66,10 @@ namespace ZalraRia.Keel.Runtime
             // in for the cooldown refusal and goes into that message.
             switch (AbilityRules.Refuse(KeelSailing.Skill.Local(), KeelLookout.Level, Cooldown, Time.time, out int remaining))
             {
-                case AbilityRefusal.Low:
+                case AbilityRefusal.NeedsLevel:
                     player.Message(MessageHud.MessageType.Center, KeelText.Format("ability_needs_level", ability, Mathf.CeilToInt(KeelLookout.Level)));
                     return;
-                case AbilityRefusal.Cooldown:
+                case AbilityRefusal.CoolingDown:
                     player.Message(MessageHud.MessageType.Center, KeelText.Format("ability_cooldown", ability, remaining));
                     return;
             }

@@ -104,9 +104,9 @@ internal sealed class KeelPen : MonoBehaviour
 		try
 		{
 			KeelPen pen = root_.AddComponent<KeelPen>();
-			float width = type.Ship == KeelShip.Faering ? 2.0F : 2.4F;
-			float length = type.Ship == KeelShip.Faering ? 3.0F : 6.4F;
-			float height = type.Ship == KeelShip.BonnBrick ? 1.8F : 1.3F;
+			float width = type.Ship == KeelShip.SmallByrding ? 2.0F : 2.4F;
+			float length = type.Ship == KeelShip.SmallByrding ? 3.0F : 6.4F;
+			float height = type.Ship == KeelShip.BigBusse ? 1.8F : 1.3F;
 			float half = width / 2.0F;
 			float halfLength = length / 2.0F;
 			float penSide = 1.6F;
@@ -457,7 +457,7 @@ internal sealed class KeelPen : MonoBehaviour
 		Tuple<Func<ZNetView, Bounds, int, IDisposable>, Func<Vector3, Tuple<ZNetView, int, bool>>> resolved = null;
 		if (providers.Count == 1 && providers[0].Owner == "com.cyribex.shepherd")
 		{
-			capabilities.TryResolve("cyribex.livestock.pens", new Version(1, 0), ref resolved);
+			capabilities.TryResolve("cyribex.livestock.pens", new Version(1, 0), out resolved);
 		}
 		ShipType type = ShipCatalog.TryGetByPrefab(Utils.GetPrefabName(ship.gameObject), out ShipType named) ? named : null;
 		int capacity = type != null ? Plugin.Settings.Get<int>(KeelSettings.Catalog(type.Ship).PenCapacity) : 0;

@@ -1,4 +1,4 @@
-using ZalraRia.Keel.Loc;
+using ZalraRia.Keel.Localization;
 using UnityEngine;
 
 namespace ZalraRia.Keel.Runtime;

@@ -57,7 +57,7 @@ namespace ZalraRia.Keel.Runtime
             Ship sailShip = player != null ? Ship.GetLocalShip() : null;
             Camera camera = Utils.GetMainCamera();
             if (settings == null || sailShip == null || camera == null || sailShip.m_sailObject == null
-                || !Plugin.AllowsUi || !KeelModules.Active(KeelModule.NaturalForecasting))
+                || !Plugin.AllowsUi || !KeelModules.Active(KeelModule.Catalog))
             {
                 Restore();
                 return;
@@ -91,7 +91,7 @@ namespace ZalraRia.Keel.Runtime
                 }
             }
 
-            if (look == SailLook.Transparent && Fallback() == null)
+            if (look == SailLook.Faded && Fallback() == null)
             {
                 if (!warned)
                 {
@@ -667,7 +667,7 @@ namespace ZalraRia.Keel.Runtime
 
             KeelConfig settings = Plugin.Settings;
             float target = PanelModel.BoatCamera(
-                settings != null && Plugin.AllowsUi && KeelModules.Active(KeelModule.NaturalForecasting),
+                settings != null && Plugin.AllowsUi && KeelModules.Active(KeelModule.Catalog),
                 settings != null ? settings.Get(KeelSettings.Display.BoatCameraMaxDistance) : original, original);
             if (!Mathf.Approximately(game.m_maxDistanceBoat, target))
             {

@@ -9,7 +9,7 @@ using System;
 using System.IO;
 using ZalraRia.Keel.Integration;
 using ZalraRia.Keel.Localization;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
 
 namespace ZalraRia.Keel.Runtime;
@@ -33,7 +33,7 @@ public static class KeelSailing
 
     public static MeadworksSkill Skill => skill;
 
-    public static void Register(MeadworksLog log)
+    public static void Register(CyribexLog log)
     {
         // Repeated calls do nothing while a skill is held. Dispose clears it, so the next call
         // registers again.

@@ -47,8 +47,8 @@ internal static class KeelWindCall
         {
             // CeilToInt rounds a fractional requirement up for display, so a level setting of 12.3
             // shows as 13.
-            case AbilityRefusal.LevelTooLow: player.Message(MessageHud.MessageType.Center, KeelText.Format("ability_needs_level", name, Mathf.CeilToInt(Level))); break;
-            case AbilityRefusal.OnCooldown: player.Message(MessageHud.MessageType.Center, KeelText.Format("ability_cooldown", name, remaining)); break;
+            case AbilityRefusal.NeedsLevel: player.Message(MessageHud.MessageType.Center, KeelText.Format("ability_needs_level", name, Mathf.CeilToInt(Level))); break;
+            case AbilityRefusal.CoolingDown: player.Message(MessageHud.MessageType.Center, KeelText.Format("ability_cooldown", name, remaining)); break;
             default:
                 // The cooldown starts before sending and is not undone if receivers reject the
                 // call.

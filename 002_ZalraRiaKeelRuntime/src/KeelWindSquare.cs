@@ -86,7 +86,7 @@ namespace ZalraRia.Keel.Runtime
 
         static string LanguageNow()
         {
-            Localization localization = Localization.instance;
+            global::Localization localization = global::Localization.instance;
             return localization == null ? "" : localization.GetSelectedLanguage() ?? "";
         }
 

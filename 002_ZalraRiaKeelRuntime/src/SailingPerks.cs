@@ -11,8 +11,8 @@ using ZalraRia.Keel.Config;
 using ZalraRia.Keel.Conversion;
 using ZalraRia.Keel.Integration;
 using ZalraRia.Keel.Sailing;
-using ZalraRia.Meadworks.Contracts;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Contracts;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using UnityEngine;
 
@@ -39,10 +39,10 @@ public static class SailingPerks
     public static bool Active => KeelModules.Active(KeelModule.Sailing) && KeelSailing.Skill is not null;
 
     /// <summary>
-    /// Capabilities are queried only once the Meadworks plugin is ready; before that, TryOwned
+    /// Capabilities are queried only once the Crucible plugin is ready; before that, TryOwned
     /// receives null.
     /// </summary>
-    public static bool RadiusOwned => radiusOwner.TryOwned(ZalraRia.Meadworks.Crucible.Plugin.IsReady ? ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities : null, out _);
+    public static bool RadiusOwned => radiusOwner.TryOwned(ZalraRia.Cyribex.Crucible.Plugin.IsReady ? ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities : null, out _);
 
     public static Player Helmsman(Ship ship)
     {
@@ -90,7 +90,7 @@ public static class SailingPerks
         var helm = ship != null ? Helmsman(ship) : null;
         // No helmsman gives None. The local player at the helm gives Player, and anyone else at
         // the helm gives Crew.
-        var role = helm == null ? HelmRole.None : helm == player ? HelmRole.Player : HelmRole.Crew;
+        var role = helm == null ? HelmRole.None : helm == player ? HelmRole.Helmsman : HelmRole.Crew;
         var at = ship != null ? ship.transform.position : Vector3.zero;
         // Active is passed in rather than checked here, so Measure still runs while the module is
         // off and decides what that means.
@@ -122,7 +122,7 @@ public static class SailingPerks
                 // call, so the first builder's level is kept.
                 view.GetZDO().Set(LevelHash, KeelSailing.Skill.Local());
                 // when another mod handles construction health the factor is applied here directly
-                if (KeelModules.StepAside.SteppedAside(KeelModule.ConstructionHealth))
+                if (KeelModules.StepAside.SteppedAside(KeelModule.Tuning))
                     wearNTear.m_health *= SailingPerks.ShipwrightFactor(wearNTear);
                 else
                     KeelShips.RefreshHealth(wearNTear);
@@ -140,7 +140,7 @@ public static class SailingPerks
         {
             // Without this step-aside, the prefix does nothing and the ship's health is not scaled
             // here.
-            if (!KeelModules.StepAside.SteppedAside(KeelModule.ConstructionHealth))
+            if (!KeelModules.StepAside.SteppedAside(KeelModule.Tuning))
                 return;
             var wearNTear = __instance.GetComponent<WearNTear>();
             var view = __instance.GetComponent<ZNetView>();

@@ -37,7 +37,7 @@ namespace ZalraRia.Keel.Catalog
         /// <paramref name="neededColumns"/> and <paramref name="neededRows"/> are what the
         /// items already in the hold stand on, and the hold never comes out smaller than that.
         /// </remarks>
-        public static (int columns, int rows) Resolve(int columns, int rows, int neededColumns, int neededRows)
+        public static (int Columns, int Rows) Resolve(int columns, int rows, int neededColumns, int neededRows)
         {
             var c = Math.Max(Math.Min(MaxColumns, Math.Max(1, columns)), neededColumns);
             var r = Math.Max(Math.Min(MaxRows, Math.Max(1, rows)), neededRows);
@@ -53,7 +53,7 @@ namespace ZalraRia.Keel.Catalog
         ///
         /// An empty set needs nothing.
         /// </summary>
-        public static (int columns, int rows) Needed(IEnumerable<(int column, int row)> occupied)
+        public static (int Columns, int Rows) Needed(IEnumerable<(int column, int row)> occupied)
         {
             var c = 0;
             var r = 0;
@@ -78,7 +78,7 @@ namespace ZalraRia.Keel.Catalog
         /// What a hold needs when a ship is loaded: nothing when it carries no items, the
         /// stored size when there is one, and the default size when the stored one is missing.
         /// </summary>
-        public static (int columns, int rows) NeededAtLoad(bool hasItems, int storedColumns, int storedRows,
+        public static (int Columns, int Rows) NeededAtLoad(bool hasItems, int storedColumns, int storedRows,
                                                            int defaultColumns, int defaultRows)
         {
             if (!hasItems)

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using ZalraRia.Keel.Catalog;
-using ZalraRia.Keel.Protocol;
 
 namespace ZalraRia.Keel.Config
 {

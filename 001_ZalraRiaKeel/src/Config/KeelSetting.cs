@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using ZalraRia.Keel.Protocol;
 
 namespace ZalraRia.Keel.Config
 {

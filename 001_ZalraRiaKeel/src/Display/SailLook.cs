@@ -1,0 +1,9 @@
+namespace ZalraRia.Keel.Display
+{
+    public enum SailLook
+    {
+        Normal,
+        Faded,
+        Hidden,
+    }
+}
