@@ -467,6 +467,14 @@ internal static class KeelContainerAwakePatch
     }
 }
 
+/// <summary>Gameplay's scene is up: the catalog applies what waited for it.</summary>
+[HarmonyPatch(typeof(ZNetScene), "Awake")]
+internal static class KeelSceneAwakePatch
+{
+    [HarmonyPostfix]
+    private static void Postfix() => KeelCatalog.OnSceneReady();
+}
+
 [HarmonyPatch(typeof(ShipControlls), "GetHoverText")]
 internal static class KeelRudderHoverTextPatch
 {

@@ -222,7 +222,7 @@ namespace ZalraRia.Keel.Runtime
             {
                 // Patches are removed before the parts below are released, so game methods no
                 // longer call into state that is going away.
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(harmony.Id);
             }
             catch (Exception error)
             {

@@ -1,0 +1,35 @@
+// The host example: plays the loader's and the game's part with the stand-ins in stubs/, loads Keel
+// through the chainloader, makes the vanilla prefabs available, starts the world and sails a Knarr.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Jotunn;
+using UnityEngine;
+using ZalraRia.Cyribex.Crucible;
+
+var config = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "keel-example");
+Directory.CreateDirectory(config);
+Paths.ConfigPath = config;
+
+EngineHost.Reset();
+GameHost.LoadPrefabs();
+CrucibleHost.Start();
+Chainloader.Load(typeof(ZalraRia.Keel.Runtime.Plugin));
+EngineHost.Frame();
+JotunnHost.VanillaPrefabsAvailable();
+GameHost.StartWorld();
+
+foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods())
+    System.Console.WriteLine("Patched " + method.DeclaringType.Name + "." + method.Name + " by "
+        + string.Join(", ", HarmonyLib.Harmony.GetPatchInfo(method).Owners));
+
+var knarr = GameHost.Place("Keel_Knarr", new Vector3(0f, 0f, 0f)).GetComponent<Ship>();
+GameHost.Board(knarr);
+GameHost.TakeHelm(knarr);
+for (var frame = 0; frame < 150; frame++) EngineHost.Frame();
+
+System.Console.WriteLine($"Knarr at {knarr.transform.position}, hold {knarr.GetComponentInChildren<Container>().m_width}x{knarr.GetComponentInChildren<Container>().m_height}, "
+    + $"rudder: {knarr.m_shipControlls.GetHoverText()}");
+System.Console.WriteLine("Settings written to " + Path.Combine(config, ZalraRia.Keel.Runtime.Plugin.Guid + ".cfg"));
+Chainloader.Unload();
