@@ -27,9 +27,16 @@ foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods())
 var knarr = GameHost.Place("Keel_Knarr", new Vector3(0f, 0f, 0f)).GetComponent<Ship>();
 GameHost.Board(knarr);
 GameHost.TakeHelm(knarr);
-for (var frame = 0; frame < 150; frame++) EngineHost.Frame();
+for (var press = 0; press < 3; press++) // the helmsman raises the sail to full
+{
+    GameHost.HoldButton("Forward", true);
+    EngineHost.Frame();
+    GameHost.HoldButton("Forward", false);
+    EngineHost.Frame();
+}
+for (var frame = 0; frame < 500; frame++) EngineHost.Frame();
 
-System.Console.WriteLine($"Knarr at {knarr.transform.position}, hold {knarr.GetComponentInChildren<Container>().m_width}x{knarr.GetComponentInChildren<Container>().m_height}, "
+System.Console.WriteLine($"Knarr at {knarr.transform.position}, {knarr.m_body.linearVelocity.magnitude:0.0} m/s, hold {knarr.GetComponentInChildren<Container>().m_width}x{knarr.GetComponentInChildren<Container>().m_height}, "
     + $"rudder: {knarr.m_shipControlls.GetHoverText()}");
 System.Console.WriteLine("Settings written to " + Path.Combine(config, ZalraRia.Keel.Runtime.Plugin.Guid + ".cfg"));
 Chainloader.Unload();
