@@ -16,7 +16,7 @@ namespace ZalraRia.Cyribex.Crucible
             Description = description;
             Icon = icon;
             Related = related ?? Array.Empty<string>();
-            Id = StableHash(identity) & int.MaxValue;
+            Id = identity.GetStableHashCode() & int.MaxValue;
         }
 
         public string Owner { get; }
@@ -26,20 +26,6 @@ namespace ZalraRia.Cyribex.Crucible
         public string Icon { get; }
         public IReadOnlyList<string> Related { get; }
         public int? Id { get; }
-
-        // The game's 32-bit string hash over UTF-16 code units, in two running halves.
-        private static int StableHash(string text)
-        {
-            int h1 = 5381, h2 = h1;
-            for (int i = 0; i < text.Length && text[i] != 0; i += 2)
-            {
-                h1 = ((h1 << 5) + h1) ^ text[i];
-                if (i == text.Length - 1 || text[i + 1] == 0) break;
-                h2 = ((h2 << 5) + h2) ^ text[i + 1];
-            }
-
-            unchecked { return h1 + h2 * 1566083941; }
-        }
     }
 
     internal readonly struct SkillProgress
