@@ -2,6 +2,7 @@
 // through the chainloader, makes the vanilla prefabs available, starts the world and sails a Knarr.
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Jotunn;
@@ -21,8 +22,11 @@ JotunnHost.VanillaPrefabsAvailable();
 GameHost.StartWorld();
 
 foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods())
-    System.Console.WriteLine("Patched " + method.DeclaringType.Name + "." + method.Name + " by "
-        + string.Join(", ", HarmonyLib.Harmony.GetPatchInfo(method).Owners));
+{
+    var patches = HarmonyLib.Harmony.GetPatchInfo(method);
+    System.Console.WriteLine("Patched " + method.DeclaringType.Name + "." + method.Name + " by " + string.Join(", ",
+        patches.Prefixes.Concat(patches.Postfixes).Concat(patches.Finalizers).Select(p => p.PatchMethod.DeclaringType.FullName.Replace("ZalraRia.Keel.Runtime.", ""))));
+}
 
 var knarr = GameHost.Place("Keel_Knarr", new Vector3(0f, 0f, 0f)).GetComponent<Ship>();
 GameHost.Board(knarr);
