@@ -2,7 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text.RegularExpressions;
+using System.Text.Json;
 using BepInEx;
 using BepInEx.Logging;
 
@@ -37,7 +37,7 @@ namespace ZalraRia.Cyribex.Crucible
             this.target = target;
             foreach (KeyValuePair<string, string> language in translations.Languages)
             {
-                texts[language.Key] = FlatJson.Parse(language.Value);
+                texts[language.Key] = JsonSerializer.Deserialize<Dictionary<string, string>>(language.Value);
             }
         }
 
@@ -85,18 +85,5 @@ namespace ZalraRia.Cyribex.Crucible
 
         /// <summary>Releases the catalogue: it answers nothing more and adds no more words.</summary>
         public void Dispose() => texts.Clear();
-    }
-
-    /// <summary>Reads a flat JSON object of string values.</summary>
-    internal static class FlatJson
-    {
-        private static readonly Regex Pair = new Regex(@"""((?:\\.|[^""\\])*)""\s*:\s*""((?:\\.|[^""\\])*)""");
-
-        internal static Dictionary<string, string> Parse(string json)
-        {
-            var result = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (Match match in Pair.Matches(json)) result[Regex.Unescape(match.Groups[1].Value)] = Regex.Unescape(match.Groups[2].Value);
-            return result;
-        }
     }
 }

@@ -1,9 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine): renderers, materials, shaders, meshes, textures, sprites, camera, audio; nothing renders.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
+using StbImageSharp;
 
 namespace UnityEngine
 {
@@ -230,75 +229,19 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        /// <summary>Decodes an 8-bit PNG (grey, grey+alpha, RGB, RGBA or palette) into the texture, resizing it.</summary>
+        /// <summary>Decodes an image (StbImageSharp) into the texture, resizing it.</summary>
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
         {
             try
             {
-                if (data.Length < 8 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G')
-                    return false;
-                int w = 0, h = 0, type = 0;
-                byte[] palette = new byte[0], alpha = new byte[0];
-                var idat = new MemoryStream();
-                for (int at = 8; at + 8 <= data.Length;)
-                {
-                    int length = data[at] << 24 | data[at + 1] << 16 | data[at + 2] << 8 | data[at + 3];
-                    string kind = System.Text.Encoding.ASCII.GetString(data, at + 4, 4);
-                    int body = at + 8;
-                    if (kind == "IHDR")
-                    {
-                        w = data[body] << 24 | data[body + 1] << 16 | data[body + 2] << 8 | data[body + 3];
-                        h = data[body + 4] << 24 | data[body + 5] << 16 | data[body + 6] << 8 | data[body + 7];
-                        type = data[body + 9];
-                        if (data[body + 8] != 8 || data[body + 12] != 0)
-                            return false;
-                    }
-                    else if (kind == "PLTE")
-                        palette = data.Skip(body).Take(length).ToArray();
-                    else if (kind == "tRNS")
-                        alpha = data.Skip(body).Take(length).ToArray();
-                    else if (kind == "IDAT")
-                        idat.Write(data, body, length);
-                    at = body + length + 4;
-                }
-                int channels = type switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => 0 };
-                if (channels == 0 || w <= 0 || h <= 0)
-                    return false;
-                int stride = w * channels;
-                var raw = new byte[(stride + 1) * h];
-                idat.Position = 2;
-                using (var inflate = new DeflateStream(idat, CompressionMode.Decompress))
-                    for (int read = 0, n; read < raw.Length; read += n)
-                        if ((n = inflate.Read(raw, read, raw.Length - read)) <= 0)
-                            return false;
-                var rows = new byte[h * stride];
-                for (int y = 0; y < h; y++)
-                {
-                    int filter = raw[y * (stride + 1)];
-                    for (int i = 0; i < stride; i++)
-                    {
-                        int x = raw[y * (stride + 1) + 1 + i];
-                        int a = i >= channels ? rows[y * stride + i - channels] : 0, b = y > 0 ? rows[(y - 1) * stride + i] : 0;
-                        int c = i >= channels && y > 0 ? rows[(y - 1) * stride + i - channels] : 0;
-                        int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-                        x += filter switch { 1 => a, 2 => b, 3 => (a + b) / 2, 4 => pa <= pb && pa <= pc ? a : pb <= pc ? b : c, _ => 0 };
-                        rows[y * stride + i] = (byte)x;
-                    }
-                }
+                ImageResult image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
+                int w = image.Width, h = image.Height;
                 var pixels = new Color32[w * h];
                 for (int y = 0; y < h; y++)
                     for (int x = 0; x < w; x++)
                     {
-                        int s = y * stride + x * channels;
-                        Color32 px = type switch
-                        {
-                            0 => new Color32(rows[s], rows[s], rows[s], 255),
-                            2 => new Color32(rows[s], rows[s + 1], rows[s + 2], 255),
-                            3 => new Color32(palette[rows[s] * 3], palette[rows[s] * 3 + 1], palette[rows[s] * 3 + 2], rows[s] < alpha.Length ? alpha[rows[s]] : (byte)255),
-                            4 => new Color32(rows[s], rows[s], rows[s], rows[s + 1]),
-                            _ => new Color32(rows[s], rows[s + 1], rows[s + 2], rows[s + 3]),
-                        };
-                        pixels[(h - 1 - y) * w + x] = px;
+                        int s = (y * w + x) * 4;
+                        pixels[(h - 1 - y) * w + x] = new Color32(image.Data[s], image.Data[s + 1], image.Data[s + 2], image.Data[s + 3]);
                     }
                 tex.Load(w, h, pixels, markNonReadable);
                 return true;
