@@ -116,7 +116,7 @@ internal static class KeelShips
     public static void RefreshHealth(WearNTear wearNTear)
     {
         if (wearNTear == null || !ships.TryGetValue(Utils.GetPrefabName(wearNTear.gameObject), out var ship)) return;
-        wearNTear.m_health = Health(ship, lastActive == true) * SailingPerks.ShipwrightFactor(wearNTear);
+        wearNTear.m_health = ship.Effective.Health * SailingPerks.ShipwrightFactor(wearNTear);
     }
 
     static void Discover()
@@ -256,8 +256,6 @@ internal static class KeelShips
         wear.m_noRoofWear = effective.WeatherWear;
         wear.m_health = ReferenceEquals(target, ship.Source) ? effective.Health : effective.Health * SailingPerks.ShipwrightFactor(wear);
     }
-
-    static float Health(Tuned ship, bool active) => active ? ship.Effective.Health : ship.Defaults.Health;
 
     /// <summary>The effective values of a live ship's prefab, when the module tunes it.</summary>
     static bool TryEffective(GameObject target, out EffectiveShip effective)
