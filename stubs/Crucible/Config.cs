@@ -105,10 +105,13 @@ namespace ZalraRia.Cyribex.Crucible
             return new AmendResult(true);
         }
 
+        /// <summary>What the server holds for an entry: the value it set, else the default.</summary>
+        internal static object ServerValue(string product, ConfigEntryBase entry) =>
+            CrucibleHost.ServerValues(product).TryGetValue(Id(entry), out string text) ? TomlTypeConverter.ConvertToValue(text, entry.SettingType) : entry.DefaultValue;
+
         /// <summary>A client receives the server's values of a product's server and cheat entries: what the server set, else its default.</summary>
         internal static void Synchronize(string product)
         {
-            Dictionary<string, string> values = CrucibleHost.ServerValues(product);
             foreach (var file in metadata.Where(p => p.Value.ProductId == product && p.Value.Scope != ConfigScope.Local).GroupBy(p => p.Value.File))
             {
                 bool save = file.Key.SaveOnConfigSet;
@@ -117,7 +120,7 @@ namespace ZalraRia.Cyribex.Crucible
                 {
                     foreach (ConfigEntryBase entry in file.Select(p => p.Key))
                     {
-                        entry.BoxedValue = values.TryGetValue(Id(entry), out string text) ? TomlTypeConverter.ConvertToValue(text, entry.SettingType) : entry.DefaultValue;
+                        entry.BoxedValue = ServerValue(product, entry);
                     }
                 }
                 finally
@@ -135,10 +138,30 @@ namespace ZalraRia.Cyribex.Crucible
     {
         private static readonly Dictionary<ConfigEntryBase, KeyValuePair<string, ConfigScope>> tracked = new Dictionary<ConfigEntryBase, KeyValuePair<string, ConfigScope>>();
 
-        internal static void Clear() => tracked.Clear();
+        private static readonly HashSet<ConfigFile> files = new HashSet<ConfigFile>();
 
-        public static void Track(string product, ConfigEntryBase entry, ConfigScope scope, bool receiveRefresh) =>
+        internal static void Clear()
+        {
+            tracked.Clear();
+            foreach (ConfigFile file in files) file.SettingChanged -= Refresh;
+            files.Clear();
+        }
+
+        public static void Track(string product, ConfigEntryBase entry, ConfigScope scope, bool receiveRefresh)
+        {
             tracked[entry] = new KeyValuePair<string, ConfigScope>(product, scope);
+            if (files.Add(entry.ConfigFile)) entry.ConfigFile.SettingChanged += Refresh;
+        }
+
+        /// <summary>A client that may not change a tracked server or cheat entry gets the server's value back in place of its own edit.</summary>
+        private static void Refresh(object sender, SettingChangedEventArgs e)
+        {
+            if (tracked.TryGetValue(e.ChangedSetting, out KeyValuePair<string, ConfigScope> owner) && CyribexConfig.TryGetMetadata(e.ChangedSetting, out ConfigEntryMetadata meta)
+                && CyribexAuthority.Decide(owner.Key, meta.Scope, true) is { Allowed: false, Source: ConfigValueSource.Server })
+            {
+                e.ChangedSetting.BoxedValue = CyribexConfig.ServerValue(owner.Key, e.ChangedSetting);
+            }
+        }
 
         public static void Untrack(ConfigEntryBase entry) => tracked.Remove(entry);
 
