@@ -36,7 +36,7 @@ internal static class KeelHoldPanel
   {
     get
     {
-      return inventoryOwner.TryOwned(CruciblePlugin.IsReady?CruciblePlugin.Services.Capabilities:null,out bool mantle);
+      return inventoryOwner.TryOwned(CruciblePlugin.IsReady?CruciblePlugin.Services.Capabilities:null,out bool mantle)&&mantle;
     }
   }
   [HarmonyPostfix,HarmonyPriority(Priority.Low)]

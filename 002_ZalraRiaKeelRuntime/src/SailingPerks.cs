@@ -42,7 +42,7 @@ public static class SailingPerks
     /// Capabilities are queried only once the Crucible plugin is ready; before that, TryOwned
     /// receives null.
     /// </summary>
-    public static bool RadiusOwned => radiusOwner.TryOwned(ZalraRia.Cyribex.Crucible.Plugin.IsReady ? ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities : null, out _);
+    public static bool RadiusOwned => radiusOwner.TryOwned(ZalraRia.Cyribex.Crucible.Plugin.IsReady ? ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities : null, out bool owned) && owned;
 
     public static Player Helmsman(Ship ship)
     {

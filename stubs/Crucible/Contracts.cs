@@ -48,11 +48,13 @@ namespace ZalraRia.Cyribex.Contracts
 
         public FeatureLink(string id) => this.id = id;
 
-        /// <summary>True while another product owns the feature now.</summary>
+        /// <summary>True when one owner capability of the feature answers; owned tells whether that product runs the feature now.</summary>
         public bool TryOwned(CapabilityRegistry capabilities, out bool owned)
         {
-            owned = capabilities != null && capabilities.TryResolve(id, FeatureOwnerContract.ContractVersion, out Func<bool> owner) && owner();
-            return owned;
+            Func<bool> owner = null;
+            bool found = capabilities != null && capabilities.TryResolve(id, FeatureOwnerContract.ContractVersion, out owner);
+            owned = found && owner();
+            return found;
         }
     }
 }

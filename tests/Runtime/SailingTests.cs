@@ -8,6 +8,7 @@ using ZalraRia.Keel.Config;
 using ZalraRia.Keel.Runtime;
 using CrucibleHost = ZalraRia.Cyribex.Crucible.CrucibleHost;
 using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
+using ZalraRia.Cyribex.Crucible;
 
 namespace Keel.Tests.Runtime;
 
@@ -77,6 +78,11 @@ public class SailingTests : IDisposable
         Assert.Equal(1.2f * 1.2f, fast / slow, 2);
         Assert.Equal(force, ship.m_sailForceFactor);
         Assert.Equal(2f, radius());
+        // Another product holds the exploration radius but does not run it now: the level-100 helmsman explores twice as far.
+        CruciblePlugin.Services.Register(new ProductMetadata("other.radius", "Other", new Version(1, 0), null, null, MultiplayerPolicy.RequiredSameVersion, ""))
+            .AddCapability<Func<bool>>(FeatureOwnerContract.Id("explore_radius"), FeatureOwnerContract.ContractVersion, () => false);
+        EngineHost.Frame(3f);
+        Assert.True(Minimap.instance.IsExplored(Me.transform.position + new Vector3(150f, 0f, 0f)));
 
         // A level-100 builder's ship has half again the health of a level-0 builder's.
         var built = GameHost.Place("Keel_Knarr", new Vector3(200f, 0f, 0f)).GetComponent<WearNTear>();
@@ -281,6 +287,9 @@ public class SailingTests : IDisposable
     public void Job20_HoldPanelWidensForWideHoldsAndStaysOnScreen()
     {
         using var world = new KeelWorld();
+        // Another product holds the inventory feature but does not run it now, so Keel lays out the panel.
+        CruciblePlugin.Services.Register(new ProductMetadata("other.inventory", "Other", new Version(1, 0), null, null, MultiplayerPolicy.RequiredSameVersion, ""))
+            .AddCapability<Func<bool>>(FeatureOwnerContract.Id("inventory"), FeatureOwnerContract.ContractVersion, () => false);
         var gui = InventoryGui.instance;
         float game = gui.m_container.sizeDelta.x;
         gui.m_container.anchoredPosition = new Vector2(600f, -250f); // a layout where the widened panel would pass the right edge
