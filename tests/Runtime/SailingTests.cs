@@ -37,6 +37,11 @@ public class SailingTests : IDisposable
         KeelLookout.Cooldown.Start(0f, 0f);
     }
 
+    /// <summary>Another product holds the feature's owner capability but does not run the feature now.</summary>
+    static void OwnerAnswersNo(string feature) =>
+        CruciblePlugin.Services.Register(new ProductMetadata("other." + feature, "Other", new Version(1, 0), null, null, MultiplayerPolicy.RequiredSameVersion, ""))
+            .AddCapability<Func<bool>>(FeatureOwnerContract.Id(feature), FeatureOwnerContract.ContractVersion, () => false);
+
     static string LastMessage => MessageHud.instance.m_messages.Last().m_text;
 
     /// <summary>Sets full sail with the Forward button, then the speed the ship gains in one frame from rest.</summary>
@@ -79,8 +84,7 @@ public class SailingTests : IDisposable
         Assert.Equal(force, ship.m_sailForceFactor);
         Assert.Equal(2f, radius());
         // Another product holds the exploration radius but does not run it now: the level-100 helmsman explores twice as far.
-        CruciblePlugin.Services.Register(new ProductMetadata("other.radius", "Other", new Version(1, 0), null, null, MultiplayerPolicy.RequiredSameVersion, ""))
-            .AddCapability<Func<bool>>(FeatureOwnerContract.Id("explore_radius"), FeatureOwnerContract.ContractVersion, () => false);
+        OwnerAnswersNo("explore_radius");
         EngineHost.Frame(3f);
         Assert.True(Minimap.instance.IsExplored(Me.transform.position + new Vector3(150f, 0f, 0f)));
 
@@ -288,8 +292,7 @@ public class SailingTests : IDisposable
     {
         using var world = new KeelWorld();
         // Another product holds the inventory feature but does not run it now, so Keel lays out the panel.
-        CruciblePlugin.Services.Register(new ProductMetadata("other.inventory", "Other", new Version(1, 0), null, null, MultiplayerPolicy.RequiredSameVersion, ""))
-            .AddCapability<Func<bool>>(FeatureOwnerContract.Id("inventory"), FeatureOwnerContract.ContractVersion, () => false);
+        OwnerAnswersNo("inventory");
         var gui = InventoryGui.instance;
         float game = gui.m_container.sizeDelta.x;
         gui.m_container.anchoredPosition = new Vector2(600f, -250f); // a layout where the widened panel would pass the right edge
