@@ -178,8 +178,8 @@ public static class KeelCatalog
 
         var prefab = PrefabManager.Instance.CreateClonedPrefab(type.Prefab, vanilla);
         var ship = prefab.GetComponent<Ship>();
-        var brand = new Built(type, prefab, ship.m_stearForceOffset, ship.m_waterLevelOffset);
-        var (_, sailScale, _) = Shape(brand);
+        var catalogShip = new Built(type, prefab, ship.m_stearForceOffset, ship.m_waterLevelOffset);
+        var (_, sailScale, _) = Shape(catalogShip);
         prefab.GetComponent<WearNTear>().m_health = type.Health;
         ship.m_sailForceFactor = type.DefaultSailForce(original.m_sailForceFactor);
         ship.m_rudderSpeed = type.DefaultRudderSpeed(original.m_rudderSpeed);
@@ -188,19 +188,19 @@ public static class KeelCatalog
         var piece = prefab.GetComponent<Piece>();
         piece.m_name = KeelText.Token(type.TextKey);
         piece.m_description = KeelText.Token(type.DescriptionKey);
-        var resolved = Resolve(brand, PrefabManager.Instance.GetPrefab);
+        var resolved = Resolve(catalogShip, PrefabManager.Instance.GetPrefab);
         SetResources(piece, resolved, PrefabManager.Instance.GetPrefab);
-        Hold(brand.Prefab, brand, scene: true);
+        Hold(catalogShip.Prefab, catalogShip, scene: true);
 
-        brand.PenReady = KeelPen.Build(prefab, type);
-        if (type.HasPen && !brand.PenReady)
+        catalogShip.PenReady = KeelPen.Build(prefab, type);
+        if (type.HasPen && !catalogShip.PenReady)
             log?.Warning($"Keel {type.Name}: native wood meshes missing; ship stays hidden.");
 
         // The wood is painted before anything renders or spawns it, so every instance
         // and every icon sees the finished ship.
         if (Plugin.AllowsUi)
         {
-            KeelPaint.Apply(brand);
+            KeelPaint.Apply(catalogShip);
             // This is after the wood texture above: the hammer icon is the painted ship,
             // not bare boards.
             piece.m_icon = Icon(prefab) ?? piece.m_icon;
@@ -218,8 +218,8 @@ public static class KeelCatalog
         if (!PieceManager.Instance.AddPiece(new CustomPiece(prefab, fixReference: false, pieceConfig)))
             throw new InvalidOperationException("the hammer refused the piece");
 
-        built[type.Ship] = brand;
-        byPrefab[type.Prefab] = brand;
+        built[type.Ship] = catalogShip;
+        byPrefab[type.Prefab] = catalogShip;
     }
 
     /// <summary>One render per ship, at build.</summary>
@@ -338,7 +338,7 @@ public static class KeelCatalog
     {
         var root = ship.gameObject;
         Name(container, ship);
-        if (!byPrefab.TryGetValue(Utils.GetPrefabName(root), out var brand)) return;
+        if (!byPrefab.TryGetValue(Utils.GetPrefabName(root), out var catalogShip)) return;
         var zdo = container.m_nview != null ? container.m_nview.GetZDO() : null;
         var inventory = container.GetInventory();
         if (zdo is null || inventory is null) return;
@@ -346,10 +346,10 @@ public static class KeelCatalog
         var savedBytes = zdo.GetByteArray(ZDOVars.s_items);
         var load = HoldSize.NeededAtLoad(HoldSize.HasItems(savedBytes?.Length ?? -1),
             zdo.GetInt("keel.hold_columns"), zdo.GetInt("keel.hold_rows"),
-            brand.Type.CargoColumns, brand.Type.CargoRows);
+            catalogShip.Type.CargoColumns, catalogShip.Type.CargoRows);
         var settings = Plugin.Settings!;
         Resize(container, inventory, HoldSize.Resolve(
-            settings.Get(brand.Settings.CargoColumns), settings.Get(brand.Settings.CargoRows),
+            settings.Get(catalogShip.Settings.CargoColumns), settings.Get(catalogShip.Settings.CargoRows),
             load.Columns, load.Rows));
     }
 

@@ -32,11 +32,11 @@ internal static class KeelHoldPanel
   /// <summary>
   ///  True while another module owns the inventory feature.
   /// </summary>
-  static bool Mantle
+  static bool OwnedElsewhere
   {
     get
     {
-      return inventoryOwner.TryOwned(CruciblePlugin.IsReady?CruciblePlugin.Services.Capabilities:null,out bool mantle)&&mantle;
+      return inventoryOwner.TryOwned(CruciblePlugin.IsReady?CruciblePlugin.Services.Capabilities:null,out bool owned)&&owned;
     }
   }
   [HarmonyPostfix,HarmonyPriority(Priority.Low)]
@@ -60,7 +60,7 @@ internal static class KeelHoldPanel
     var inventory=open!=null?open.GetInventory():null;
     bool widen=(Plugin.Ready&&KeelCatalog.Active&&inventory!=null&&inventory.GetWidth()>8&&
       open.GetComponentInParent<Ship>()!=null);
-    if(Mantle)
+    if(OwnedElsewhere)
     {
       // The owning module lays out the panel. When its width changes, the
       // cached grid width is dropped once so the grid rebuilds for it.
@@ -126,7 +126,7 @@ internal static class KeelHoldPanel
     if(rt==null)return;
     try
     {
-      if(!Mantle&&shownColumns!=8)
+      if(!OwnedElsewhere&&shownColumns!=8)
       {
         rt.sizeDelta=new Vector2(gameWidth,rt.sizeDelta.y);
         if(scroll!=null)
@@ -135,7 +135,7 @@ internal static class KeelHoldPanel
         if(gui!=null&&gui.m_containerGrid!=null)
           gui.m_containerGrid.m_width=0;
       }
-      if(!Mantle)Unplace(rt);
+      if(!OwnedElsewhere)Unplace(rt);
     }catch(Exception){}
     panel=null;
   }

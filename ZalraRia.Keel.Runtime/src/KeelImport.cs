@@ -335,8 +335,8 @@ namespace ZalraRia.Keel.Runtime
             if (!CruciblePlugin.Services.StepAside.Declared("com.cyribex.keel").Any())
             { CyribexStepAside.Declare("com.cyribex.keel", "Keel",
                 ModuleStepAside.Sources.Select(s => new SourceMod(s.Guid, s.Name))); }
-            SourceSwitches shipSwitches = SourceSwitches.Read(ReadConfig(SourceImport.FileName(ImportSource.GrindstoneSkills)));
-            stepAside = ModuleStepAside.Decide(BepInEx.Bootstrap.Chainloader.PluginInfos.Keys, shipSwitches);
+            SourceSwitches grindstoneSwitches = SourceSwitches.Read(ReadConfig(SourceImport.FileName(ImportSource.GrindstoneSkills)));
+            stepAside = ModuleStepAside.Decide(BepInEx.Bootstrap.Chainloader.PluginInfos.Keys, grindstoneSwitches);
             foreach (StepAsideNotice notice in stepAside.Notices)
             { log.Info("Keel " + notice.Module.ToString().ToLowerInvariant() + " module steps aside: "
                 + notice.SourceName + " is installed."); }

@@ -98,12 +98,12 @@ internal sealed class KeelPen : MonoBehaviour
 		{
 			return false;
 		}
-		GameObject root_ = new GameObject("Keel deck pen");
-		root_.SetActive(false);
-		root_.transform.SetParent(root.transform, false);
+		GameObject penRoot = new GameObject("Keel deck pen");
+		penRoot.SetActive(false);
+		penRoot.transform.SetParent(root.transform, false);
 		try
 		{
-			KeelPen pen = root_.AddComponent<KeelPen>();
+			KeelPen pen = penRoot.AddComponent<KeelPen>();
 			float width = type.Ship == KeelShip.SmallByrding ? 2.0F : 2.4F;
 			float length = type.Ship == KeelShip.SmallByrding ? 3.0F : 6.4F;
 			float height = type.Ship == KeelShip.BigBusse ? 1.8F : 1.3F;
@@ -119,22 +119,22 @@ internal sealed class KeelPen : MonoBehaviour
 			{
 				foreach (float end in new[] { -1F, 1F })
 				{
-					Member(root_.transform, member, new Vector3(side * half, deck + height / 2, end * halfLength),
+					Member(penRoot.transform, member, new Vector3(side * half, deck + height / 2, end * halfLength),
 						Vector3.up, height, 0.14F);
 					float segment = (length - penSide) / 2.0F;
 					Vector3 center = new Vector3(side * half, deck + height / 2, end * (penSide / 2.0F + segment / 2.0F));
-					Fence(root_.transform, beam, center, segment, height, true);
+					Fence(penRoot.transform, beam, center, segment, height, true);
 				}
 				Vector3 sideRail = new Vector3(0, deck + height / 2, side * halfLength);
-				Fence(root_.transform, beam, sideRail, width, height, false);
-				lips.Add(Block(root_.transform, new Vector3(side * half, deck + height + 1.0F, 0),
+				Fence(penRoot.transform, beam, sideRail, width, height, false);
+				lips.Add(Block(penRoot.transform, new Vector3(side * half, deck + height + 1.0F, 0),
 					new Vector3(0.12F, 2.0F, length)));
-				lips.Add(Block(root_.transform, new Vector3(0, deck + height + 1.0F, side * halfLength),
+				lips.Add(Block(penRoot.transform, new Vector3(0, deck + height + 1.0F, side * halfLength),
 					new Vector3(width, 2.0F, 0.12F)));
 			}
 			foreach (float side in new[] { -1F, 1F })
 			{
-				lips.Add(Block(root_.transform, new Vector3(side * half, deck + height / 2, 0),
+				lips.Add(Block(penRoot.transform, new Vector3(side * half, deck + height / 2, 0),
 					new Vector3(0.12F, height, penSide)));
 			}
 			pen.Lips = lips.ToArray();
@@ -144,13 +144,13 @@ internal sealed class KeelPen : MonoBehaviour
 			pen.OpenStretch = new float[2];
 			pen.Boarding = new GameObject[2];
 			float floor = 0.1F;
-			(float, float) solid = PenRules.FloorSolid(deck);
-			Block(root_.transform, new Vector3(0, solid.Item1, 0), new Vector3(width, solid.Item2, length));
+			(float center, float thickness) solid = PenRules.FloorSolid(deck);
+			Block(penRoot.transform, new Vector3(0, solid.center, 0), new Vector3(width, solid.thickness, length));
 			for (int index = 0; index < pen.Gates.Length; index++)
 			{
 				float outward = index == 0 ? -1F : 1F;
 				GameObject gateObject = new GameObject("Keel gate " + index);
-				gateObject.transform.SetParent(root_.transform, false);
+				gateObject.transform.SetParent(penRoot.transform, false);
 				gateObject.transform.localPosition = new Vector3(outward * half, deck, 0);
 				pen.Gates[index] = gateObject.transform;
 				RampPose ramp = PenRules.OpenRamp(half, deck, height, rails[index]);
@@ -160,22 +160,22 @@ internal sealed class KeelPen : MonoBehaviour
 				float reach = PenRules.FloorReach(half, ramp);
 				if (reach > half + 0.01F)
 				{
-					Block(root_.transform, new Vector3(outward * (half + reach) / 2.0F, deck - floor / 2.0F, 0),
+					Block(penRoot.transform, new Vector3(outward * (half + reach) / 2.0F, deck - floor / 2.0F, 0),
 						new Vector3(reach - half, floor, penSide));
 				}
 				if (ramp.BoardingRise > 0.01F && ramp.BoardingLength > 0.05F)
 				{
 					GameObject boarding = new GameObject("Keel gate " + index + " boarding");
-					boarding.transform.SetParent(root_.transform, false);
+					boarding.transform.SetParent(penRoot.transform, false);
 					boarding.transform.localPosition = new Vector3(outward * ramp.BoardingStart, deck, 0);
 					float turn = PenRules.BoardingAngle(index, ramp);
 					boarding.transform.localRotation = Quaternion.Euler(0, 0, turn);
 					float runLength = ramp.BoardingLength;
 					float runWidth = penSide - 0.1F;
-					for (int member_ = 0; member_ < 8; member_++)
+					for (int plank = 0; plank < 8; plank++)
 					{
 						Member(boarding.transform, beam, new Vector3(0,
-							runLength / 2.0F, (member_ - 3.5F) * runWidth / 8.0F),
+							runLength / 2.0F, (plank - 3.5F) * runWidth / 8.0F),
 							Vector3.up, runLength, runWidth / 8.0F);
 					}
 					Block(boarding.transform,
@@ -189,21 +189,21 @@ internal sealed class KeelPen : MonoBehaviour
 						new InvalidOperationException("the boarding ramp over the rail is " + ramp.BoardingSlope.ToString("0") +
 							" degrees, steeper than animals climb"));
 				}
-				for (int member_ = 0; member_ < 8; member_++)
+				for (int plank = 0; plank < 8; plank++)
 				{
 					Member(gateObject.transform, beam, new Vector3(0, height / 2.0F,
-						(member_ - 3.5F) * penSide / 8.0F),
+						(plank - 3.5F) * penSide / 8.0F),
 						Vector3.up, height, penSide / 8.0F);
 				}
 				Block(gateObject.transform, new Vector3(0, height / 2.0F, 0),
 					new Vector3(0.15F, height, penSide)).gameObject.AddComponent<KeelPenGate>().Index = index;
 			}
-			root_.SetActive(true);
+			penRoot.SetActive(true);
 			return true;
 		}
 		catch (Exception exception)
 		{
-			Destroy(root_);
+			Destroy(penRoot);
 			KeelCatalog.Warn("deck pen construction", exception);
 			return false;
 		}

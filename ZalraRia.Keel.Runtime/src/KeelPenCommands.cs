@@ -45,9 +45,9 @@ internal static class KeelPenCommands
     {
         if (!KeelCatalog.Active || !ZNet.instance || !ZNet.instance.IsServer() || context.Session.Generation != Cyribex.Crucible.Plugin.Session.Generation)
             return OperationExecution<string>.Rejected("KeelInactive");
-        Player value = null;
+        Player player = null;
         long actor;
-        if (context.IsLocal) { value = Player.m_localPlayer; actor = ZNet.GetUID(); }
+        if (context.IsLocal) { player = Player.m_localPlayer; actor = ZNet.GetUID(); }
         else
         {
             if (!long.TryParse(context.SenderId, NumberStyles.Integer, CultureInfo.InvariantCulture, out actor))
@@ -55,12 +55,12 @@ internal static class KeelPenCommands
             var peer = ZNet.instance.GetPeer(actor);
             if (peer == null || !peer.IsReady() || peer.m_rpc == null || !peer.m_rpc.IsConnected())
                 return OperationExecution<string>.Rejected("ActorUnavailable");
-            value = ZNetScene.instance?.FindInstance(peer.m_characterID)?.GetComponent<Player>();
+            player = ZNetScene.instance?.FindInstance(peer.m_characterID)?.GetComponent<Player>();
         }
-        var view = value != null ? value.GetComponent<ZNetView>() : null;
-        if (value == null || value.IsDead() || value.GetPlayerID() == 0L || view == null || !view.IsValid() || view.GetZDO().GetOwner() != actor)
+        var view = player != null ? player.GetComponent<ZNetView>() : null;
+        if (player == null || player.IsDead() || player.GetPlayerID() == 0L || view == null || !view.IsValid() || view.GetZDO().GetOwner() != actor)
             return OperationExecution<string>.Rejected("ActorUnavailable");
-        request.Character = view.GetZDO().m_uid; request.Actor = value.GetPlayerID(); request.Peer = actor;
+        request.Character = view.GetZDO().m_uid; request.Actor = player.GetPlayerID(); request.Peer = actor;
         if (!Resolve(request, false, out var pen, out var reason)) return OperationExecution<string>.Success(reason);
         var authority = pen.View.GetZDO().GetOwner();
         context.MarkDecisionMade();

@@ -567,9 +567,9 @@ namespace ZalraRia.Keel.Runtime
             SpeedUnit unit = settings.Get(KeelSettings.Display.SpeedUnit);
             float vanillaForce = KeelCatalog.TryVanillaSailForce(Utils.GetPrefabName(ship.gameObject), out float vanilla)
                 ? vanilla : 0f;
-            double speed = PanelModel.SpeedFactor(ship.m_sailForceFactor, vanillaForce, HelmFactor(settings, ship));
+            double speedFactor = PanelModel.SpeedFactor(ship.m_sailForceFactor, vanillaForce, HelmFactor(settings, ship));
             List<PanelLine> rows = PanelModel.Lines(
-                ship.GetSpeed(), unit, speed, KeelExplore.PanelRadius(),
+                ship.GetSpeed(), unit, speedFactor, KeelExplore.PanelRadius(),
                 System.Globalization.CultureInfo.CurrentCulture).ToList();
             for (int i = 0; i < Lines && i < rows.Count; i++)
             {

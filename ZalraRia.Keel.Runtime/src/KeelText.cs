@@ -117,10 +117,10 @@ namespace ZalraRia.Keel.Runtime
             // branch returns, so the text is shown or logged exactly once.
             if (CyribexHeadless.AllowsUi && MessageHud.instance != null)
             {
-                ProductRegistration sailing = Plugin.Source;
-                if (sailing != null && sailing.IsActive && CrucibleUiPlugin.Active)
+                ProductRegistration registration = Plugin.Source;
+                if (registration != null && registration.IsActive && CrucibleUiPlugin.Active)
                 {
-                    KitNotices.Show(sailing, new KitNotice(text, KitNoticeKind.Info, "", 0, null, true, false, true));
+                    KitNotices.Show(registration, new KitNotice(text, KitNoticeKind.Info, "", 0, null, true, false, true));
                     return;
                 }
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text, 0, null, false, true);

@@ -107,10 +107,10 @@ internal static class KeelWindCall
         var seconds = Mathf.RoundToInt(duration);
         // The caller's entry among this ship's players supplies a name. Only the ByName form uses
         // it, and Announce is told whether the entry was found.
-        var caller_entry = ship.m_players.Find(p => p != null && p.GetPlayerID() == caller);
-        var announcement = WindCallState.Announce(caller, player.GetPlayerID(), caller_entry != null);
+        var callerEntry = ship.m_players.Find(p => p != null && p.GetPlayerID() == caller);
+        var announcement = WindCallState.Announce(caller, player.GetPlayerID(), callerEntry != null);
         var key = WindCallState.KeyOf(announcement);
-        var msg = announcement == WindAnnouncement.ByName ? KeelText.Format(key, caller_entry.GetPlayerName(), compass, seconds) : KeelText.Format(key, compass, seconds);
+        var msg = announcement == WindAnnouncement.ByName ? KeelText.Format(key, callerEntry.GetPlayerName(), compass, seconds) : KeelText.Format(key, compass, seconds);
         player.Message(MessageHud.MessageType.Center, msg);
     }
 
@@ -164,16 +164,15 @@ internal static class KeelWindCall
         {
             try
             {
-                // The debug wind takes precedence. The out value is the called direction, despite
-                // its name.
-                if (__instance.m_debugWind || !Called(__instance, out var zdo))
+                // The debug wind takes precedence.
+                if (__instance.m_debugWind || !Called(__instance, out var called))
                     return;
-                dir = zdo;
+                dir = called;
                 // m_windDir2 is replaced only when Retarget agrees, given whether a transition is
                 // running and the current x and z against the called ones. Its w is kept.
-                var intensity = __instance.m_windDir2;
-                if (WindCallState.Retarget(__instance.m_windTransitionTimer >= 0f, intensity.x, intensity.z, zdo.x, zdo.z))
-                    __instance.m_windDir2 = new Vector4(zdo.x, zdo.y, zdo.z, intensity.w);
+                var target = __instance.m_windDir2;
+                if (WindCallState.Retarget(__instance.m_windTransitionTimer >= 0f, target.x, target.z, called.x, called.z))
+                    __instance.m_windDir2 = new Vector4(called.x, called.y, called.z, target.w);
             }
             catch (Exception e) { KeelShips.Warn("called wind", e); }
         }

@@ -19,12 +19,12 @@ namespace ZalraRia.Keel.Runtime
 
         public static void Update()
         {
-            KeelConfig c = Plugin.Settings;
+            KeelConfig settings = Plugin.Settings;
             Player player = Player.m_localPlayer;
             EnvMan env = EnvMan.instance;
             Hud hud = Hud.instance;
-            if (c == null || player == null || env == null || hud == null || player.IsDead() ||
-                Ship.GetLocalShip() == null || !c.Get(ZalraRia.Keel.Config.KeelSettings.Display.ShipPanel) ||
+            if (settings == null || player == null || env == null || hud == null || player.IsDead() ||
+                Ship.GetLocalShip() == null || !settings.Get(ZalraRia.Keel.Config.KeelSettings.Display.ShipPanel) ||
                 !KeelModules.ProductActive(out _) || InventoryGui.IsVisible())
             {
                 square.Hide();

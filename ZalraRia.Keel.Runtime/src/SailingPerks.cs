@@ -88,15 +88,15 @@ public static class SailingPerks
             return;
         var ship = Ship.GetLocalShip();
         var helm = ship != null ? Helmsman(ship) : null;
-        // No helmsman gives None. The local player at the helm gives Player, and anyone else at
+        // No helmsman gives None. The local player at the helm gives Helmsman, and anyone else at
         // the helm gives Crew.
         var role = helm == null ? HelmRole.None : helm == player ? HelmRole.Helmsman : HelmRole.Crew;
         var at = ship != null ? ship.transform.position : Vector3.zero;
         // Active is passed in rather than checked here, so Measure still runs while the module is
         // off and decides what that means.
-        var xp_amount = xp.Measure(ship, at.x, at.z, role, Active, config.Get(KeelSettings.Sailing.HelmExperiencePerKilometre), config.Get(KeelSettings.Sailing.CrewExperienceShare));
-        if (xp_amount > 0f)
-            skill.Raise(xp_amount);
+        var experience = xp.Measure(ship, at.x, at.z, role, Active, config.Get(KeelSettings.Sailing.HelmExperiencePerKilometre), config.Get(KeelSettings.Sailing.CrewExperienceShare));
+        if (experience > 0f)
+            skill.Raise(experience);
     }
 
     /// <summary>Stores the builder's sailing level on a ship the local player has just built.</summary>

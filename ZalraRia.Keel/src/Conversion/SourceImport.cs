@@ -14,9 +14,9 @@ namespace ZalraRia.Keel.Conversion
     public const string SkillImportMarker = "Keel.imported.sailing";
     public const string VanillaAshlandsShip = "VikingShip_Ashlands";
 
-    static readonly string[] GsSections = new[] { "8 - Sailing", "9 - Lookout", "35 - Wind Call" };
+    static readonly string[] GrindstoneSkillsSections = new[] { "8 - Sailing", "9 - Lookout", "35 - Wind Call" };
 
-    static readonly Dictionary<string, KeelSetting> Gs = new(StringComparer.Ordinal)
+    static readonly Dictionary<string, KeelSetting> GrindstoneSkillsSettings = new(StringComparer.Ordinal)
     {
       { "8 - Sailing.Sailing Enabled", KeelSettings.Sailing.Enabled },
       { "8 - Sailing.Ship Health At 100", KeelSettings.Sailing.ShipHealthAt100 },
@@ -35,7 +35,7 @@ namespace ZalraRia.Keel.Conversion
       { "35 - Wind Call.Wind Call Key", KeelSettings.WindCall.Key }
     };
 
-    static readonly Dictionary<string, KeelSetting> Sc = new(StringComparer.Ordinal)
+    static readonly Dictionary<string, KeelSetting> ShipConfigSettings = new(StringComparer.Ordinal)
     {
       { "Multipliers.Health Multiplier", KeelSettings.Multipliers.Health },
       { "Multipliers.Sail Force Multiplier", KeelSettings.Multipliers.SailForce },
@@ -71,7 +71,7 @@ namespace ZalraRia.Keel.Conversion
           continue;
         }
         if (source == ImportSource.GrindstoneSkills &&
-            !GsSections.Contains(entry.Section, StringComparer.Ordinal))
+            !GrindstoneSkillsSections.Contains(entry.Section, StringComparer.Ordinal))
         {
           // One note per section that belongs to another product.
           if (unrelated.Add(entry.Section))
@@ -84,7 +84,7 @@ namespace ZalraRia.Keel.Conversion
           PlanShip(entry, from, ships, notes, immune, invulnerable);
           continue;
         }
-        if (!(source == ImportSource.ShipConfig ? Sc : Gs).TryGetValue(from, out var target))
+        if (!(source == ImportSource.ShipConfig ? ShipConfigSettings : GrindstoneSkillsSettings).TryGetValue(from, out var target))
         {
           // A key Keel does not import.
           notes.Add(new ImportNote(ImportNoteKind.Skipped, from, "not imported"));

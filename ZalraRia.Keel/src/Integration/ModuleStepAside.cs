@@ -35,7 +35,7 @@ namespace ZalraRia.Keel.Integration
         public static SourceSwitches Unknown => new SourceSwitches();
 
         /// <summary>`8 - Sailing / Sailing Enabled`; an absent key counts as enabled.</summary>
-        public bool? GsSailing { get; set; }
+        public bool? GrindstoneSkillsSailing { get; set; }
 
         /// <summary>
         /// Read a module's config file using the source's own section and key names.
@@ -48,7 +48,7 @@ namespace ZalraRia.Keel.Integration
                 var setting = SourceConfig.Parse(grindstoneConfig)
                     .FirstOrDefault(e => e.Section == "8 - Sailing"
                         && e.Key == "Sailing Enabled");
-                switches.GsSailing = setting.Key is null
+                switches.GrindstoneSkillsSailing = setting.Key is null
                     || !string.Equals(setting.Value, "false", StringComparison.OrdinalIgnoreCase);
             }
 
@@ -138,7 +138,7 @@ namespace ZalraRia.Keel.Integration
                 StringComparer.Ordinal);
             // GrindstoneSkills only counts as present when its sailing is not known to be off.
             return new ModuleStepAsideDecision(Sources.Where(source =>
-                installed.Contains(source.Guid) && (source != GrindstoneSkills || s.GsSailing != false))
+                installed.Contains(source.Guid) && (source != GrindstoneSkills || s.GrindstoneSkillsSailing != false))
                 .ToList());
         }
     }
