@@ -19,7 +19,7 @@ namespace ZalraRia.Keel.Runtime
         }
 
         private static readonly FrameMemo<ProductState> product =
-            new(() => { ConfigBlockReason reason; bool active = CyribexAuthority.ProductActive("com.cyribex.keel", out reason); return new ProductState(active, reason); });
+            new(() => new ProductState(CyribexAuthority.ProductActive("com.cyribex.keel", out var reason), reason));
         private static readonly FrameMemo<AuthorityDecision> serverAuthoritative =
             new(() => CyribexAuthority.Decide("com.cyribex.keel", ConfigScope.ServerSync, true));
         private static readonly FrameMemo<AuthorityDecision> cheat =

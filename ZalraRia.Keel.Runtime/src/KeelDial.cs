@@ -32,7 +32,7 @@ internal static class KeelDial
     if(!dial.gameObject.activeSelf)dial.gameObject.SetActive(true);
     var cam=GameCamera.instance;
     if(cam==null)return;
-    var forward=((Component)cam).transform.forward;
+    var forward=cam.transform.forward;
     float degrees=Mathf.Atan2(forward.x,forward.z)*Mathf.Rad2Deg;
     if(!float.IsNaN(heading)&&Mathf.Abs(Mathf.DeltaAngle(degrees,heading))<0.5f)return;
     heading=degrees;
@@ -46,7 +46,7 @@ internal static class KeelDial
     if(parent==null)return false;
     wind=root;
     var frame=new GameObject("Keel_DialFrame",typeof(RectTransform),typeof(Image));
-    frame.layer=((Component)root).gameObject.layer;
+    frame.layer=root.gameObject.layer;
     var rect=(RectTransform)frame.transform;
     rect.SetParent(parent,false);
     rect.SetSiblingIndex(root.GetSiblingIndex());

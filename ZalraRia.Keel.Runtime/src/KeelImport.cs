@@ -54,16 +54,15 @@ namespace ZalraRia.Keel.Runtime
                 "Managed imported per-ship values waiting for discovery.", ConfigScope.ServerAmendable);
             foreach (ImportSource source in Enum.GetValues(typeof(ImportSource)))
             {
-                ImportSource captured = source;
-                ModuleSource module = captured == ImportSource.ShipConfig ? ModuleStepAside.ShipConfig :
-                    captured == ImportSource.GrindstoneSkills ? ModuleStepAside.GrindstoneSkills :
+                ModuleSource module = source == ImportSource.ShipConfig ? ModuleStepAside.ShipConfig :
+                    source == ImportSource.GrindstoneSkills ? ModuleStepAside.GrindstoneSkills :
                     ModuleStepAside.TheGreatestShips;
                 registrations.Add(CyribexConversion.Register(new ConversionRegistration(
-                    "keel." + captured.ToString().ToLowerInvariant(),
+                    "keel." + source.ToString().ToLowerInvariant(),
                     "com.cyribex.keel", module.Guid, module.Name,
-                    () => !disposed && File.Exists(SourcePath(captured)) &&
-                        !marker.Value.Split(',').Contains(captured.ToString()),
-                    () => (object)Preview(captured),
+                    () => !disposed && File.Exists(SourcePath(source)) &&
+                        !marker.Value.Split(',').Contains(source.ToString()),
+                    () => Preview(source),
                     (document, resolutions, backup) => Apply(document as PreviewDocument
                         ?? throw new ArgumentException("Wrong Keel preview."), resolutions, backup))));
             }
@@ -108,8 +107,8 @@ namespace ZalraRia.Keel.Runtime
                 if (setting == null) { continue; }
                 ConfigEntryBase e = settings.Entry(setting);
                 desired[Id(e)] = e.SettingType == typeof(KeyboardShortcut)
-                    ? (object)KeyboardShortcut.Deserialize(Convert.ToString(v.Value, CultureInfo.InvariantCulture))
-                    : (object)v.Value;
+                    ? KeyboardShortcut.Deserialize(Convert.ToString(v.Value, CultureInfo.InvariantCulture))
+                    : v.Value;
             }
             if (plan.ShipValues.Count > 0)
             {
@@ -354,8 +353,7 @@ namespace ZalraRia.Keel.Runtime
         public static bool Active(KeelModule module)
         {
             KeelConfig settings = Plugin.Settings;
-            ConfigBlockReason reason;
-            if (settings is null || !ProductActive(out reason) || StepAside.SteppedAside(module))
+            if (settings is null || !ProductActive(out _) || StepAside.SteppedAside(module))
             { return false; }
             return module != KeelModule.Sailing || settings.Get<bool>(KeelSettings.Sailing.Enabled);
         }

@@ -96,7 +96,7 @@ namespace ZalraRia.Keel.Runtime
             long senderId = ShipCallGate.PlayerId(sender);
             // The RPC sender is first turned into a player id, and the check takes both that id
             // and whether that player is aboard this ship.
-            if (!ZalraRia.Keel.Sailing.ShipCall.MayPulseLookout(senderId, ShipCallGate.Aboard(ship, senderId)))
+            if (!ShipCall.MayPulseLookout(senderId, ShipCallGate.Aboard(ship, senderId)))
             {
                 return;
             }

@@ -210,7 +210,7 @@ namespace ZalraRia.Keel.Runtime
             try
             {
                 Component cloth = ClothField?.GetValue(ship) as Component;
-                if (cloth == null || cloth == null)
+                if (cloth == null)
                 {
                     return renderers;
                 }
@@ -222,7 +222,7 @@ namespace ZalraRia.Keel.Runtime
                     foreach (object item in source)
                     {
                         Renderer renderer = item as Renderer;
-                        if (renderer != null && renderer != null)
+                        if (renderer != null)
                         {
                             renderers.Add(renderer);
                         }
@@ -363,10 +363,9 @@ namespace ZalraRia.Keel.Runtime
             GameObject root = Hud.instance != null ? Hud.instance.m_rootObject : null;
             Player player = Player.m_localPlayer;
             Ship ship = player != null ? Ship.GetLocalShip() : null;
-            ConfigBlockReason reason;
             bool visible = settings != null && PanelModel.Visible(
                 settings.Get(KeelSettings.Display.ShipPanel), Plugin.AllowsUi,
-                KeelModules.ProductActive(out reason), ship != null && !player.IsDead(),
+                KeelModules.ProductActive(out _), ship != null && !player.IsDead(),
                 () => root == null || !root.activeInHierarchy || InventoryGui.IsVisible() || Minimap.IsOpen()
                     || Menu.IsVisible() || Console.IsVisible() || Game.IsPaused());
             if (!visible)

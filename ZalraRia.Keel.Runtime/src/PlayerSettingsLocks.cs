@@ -17,8 +17,7 @@ internal sealed class KeelSyncReceipt
   network=ZNet.instance;
   server=network!=null&&!network.IsServer()?network.GetServerRPC():null;
   epoch="";world=0;
-  var s=server;
-  if(s!=null&&s.IsConnected()&&CruciblePlugin.IsReady)
+  if(server!=null&&server.IsConnected()&&CruciblePlugin.IsReady)
   {
    var session=CruciblePlugin.Session;
    if(session.Role==SessionRole.Client&&!string.IsNullOrEmpty(session.SessionId))
@@ -70,7 +69,7 @@ public sealed class PlayerSettingsLocks:IDisposable
   if(args.UpdatedPluginGUIDs==null||!args.UpdatedPluginGUIDs.Contains("com.cyribex.keel")||!CruciblePlugin.IsReady)return;
   receipt.Observe();dirty=true;Refresh();
  }
- LockList Parse(string text)=>LockList.Parse(text,id=>known.TryGetValue(id,out var target)?(LockTarget?)target:null);
+ LockList Parse(string text)=>LockList.Parse(text,id=>known.TryGetValue(id,out var target)?target:null);
  bool ServerBinds()=>CruciblePlugin.IsReady&&CruciblePlugin.Session.Role==SessionRole.Client&&receipt.CurrentGeneration==CruciblePlugin.Session.Generation&&KeelAuthority.Decide(ConfigScope.Server).Source==ConfigValueSource.Server;
  public void Tick()
  {

@@ -88,8 +88,8 @@ namespace ZalraRia.Keel.Conversion
                     "Native base hull facts are not available; preview after vanilla prefabs load.");
             }
 
-            float resolved = (float)(baseHullValue * Value
-                * (Unit == ShipImportUnit.BaseHullSpeedRatio ? Value : 1f));
+            float resolved = baseHullValue * Value
+                * (Unit == ShipImportUnit.BaseHullSpeedRatio ? Value : 1f);
             if (float.IsNaN(resolved) || float.IsInfinity(resolved))
             {
                 throw new InvalidOperationException("Source ship ratio exceeds native range.");

@@ -334,7 +334,7 @@ namespace ZalraRia.Keel.Display
             }
 
             return (int)Math.Round(
-                (double)(Math.Max(0f, Math.Min(1f, intensity)) * 100f), MidpointRounding.AwayFromZero);
+                Math.Max(0f, Math.Min(1f, intensity)) * 100f, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>The percentage with a percent sign.</summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace ZalraRia.Keel.Sailing
@@ -18,14 +19,14 @@ namespace ZalraRia.Keel.Sailing
         }
 
         // Parsed names by text, up to 64 entries; the table is cleared whole when it fills.
-        static readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.IReadOnlyList<string>> parsed
-            = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.IReadOnlyList<string>>(System.StringComparer.Ordinal);
+        static readonly Dictionary<string, IReadOnlyList<string>> parsed
+            = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
         const int CacheLimit = 64;
 
-        public static System.Collections.Generic.IReadOnlyList<string> Cached(string text)
+        public static IReadOnlyList<string> Cached(string text)
         {
             var key = text ?? "";
-            System.Collections.Generic.IReadOnlyList<string> found;
+            IReadOnlyList<string> found;
             if (parsed.TryGetValue(key, out found)) return found;
             if (parsed.Count >= CacheLimit) parsed.Clear();
             found = Names(key);
