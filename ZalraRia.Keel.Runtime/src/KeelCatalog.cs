@@ -345,7 +345,7 @@ public static class KeelCatalog
 
         var savedBytes = zdo.GetByteArray(ZDOVars.s_items);
         var load = HoldSize.NeededAtLoad(HoldSize.HasItems(savedBytes?.Length ?? -1),
-            zdo.GetInt("keel.hold_columns"), zdo.GetInt("keel.hold_rows"),
+            zdo.GetInt(HoldSize.ColumnsKey), zdo.GetInt(HoldSize.RowsKey),
             catalogShip.Type.CargoColumns, catalogShip.Type.CargoRows);
         var settings = Plugin.Settings!;
         Resize(container, inventory, HoldSize.Resolve(
@@ -361,8 +361,8 @@ public static class KeelCatalog
         inventory.m_height = size.Rows;
         var zdo = container.m_nview is { } nview && nview != null && nview.IsValid() && nview.IsOwner()
             ? nview.GetZDO() : null;
-        if (zdo is not null && zdo.GetInt("keel.hold_columns") != size.Columns) zdo.Set("keel.hold_columns", size.Columns);
-        if (zdo is not null && zdo.GetInt("keel.hold_rows") != size.Rows) zdo.Set("keel.hold_rows", size.Rows);
+        if (zdo is not null && zdo.GetInt(HoldSize.ColumnsKey) != size.Columns) zdo.Set(HoldSize.ColumnsKey, size.Columns);
+        if (zdo is not null && zdo.GetInt(HoldSize.RowsKey) != size.Rows) zdo.Set(HoldSize.RowsKey, size.Rows);
     }
 
     // -- naming -------------------------------------------------------------------

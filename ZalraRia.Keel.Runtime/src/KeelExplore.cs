@@ -80,7 +80,7 @@ namespace ZalraRia.Keel.Runtime
             }
 
             bool present = ExploreCurrentContract.TryRead(factor, out float current);
-            float fallback = Minimap.instance != null ? Minimap.instance.m_exploreRadius : 100f;
+            float fallback = Minimap.instance != null ? Minimap.instance.m_exploreRadius : ExploreShare.GameRadius;
             // Keel's own factor is evaluated only when no current radius was read; when one was, 0
             // is passed in its place.
             return ExploreShare.PanelRadius(present, current, fallback, present ? 0f : Factor());

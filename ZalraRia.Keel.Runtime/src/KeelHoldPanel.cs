@@ -19,7 +19,7 @@ internal static class KeelHoldPanel
   const string ScrollName="ContainerScroll";
   static readonly Vector3[] corners=new Vector3[4];
   static RectTransform panel;
-  static int shownColumns=8;
+  static int shownColumns=HoldPanel.GameColumns;
   static float gameWidth,seenWidth=-1f;
   static Vector3 gameScale;
   static RectTransform scroll;
@@ -54,11 +54,11 @@ internal static class KeelHoldPanel
       panel=current;gameWidth=current.sizeDelta.x;gameScale=current.localScale;
       scroll=current.Find(ScrollName) as RectTransform;
       scrollX=scroll!=null?scroll.anchoredPosition.x:0;
-      shownColumns=8;shift=0;seenWidth=-1f;
+      shownColumns=HoldPanel.GameColumns;shift=0;seenWidth=-1f;
     }
     var open=gui.m_currentContainer;
     var inventory=open!=null?open.GetInventory():null;
-    bool widen=(Plugin.Ready&&KeelCatalog.Active&&inventory!=null&&inventory.GetWidth()>8&&
+    bool widen=(Plugin.Ready&&KeelCatalog.Active&&inventory!=null&&inventory.GetWidth()>HoldPanel.GameColumns&&
       open.GetComponentInParent<Ship>()!=null);
     if(OwnedElsewhere)
     {
@@ -70,7 +70,7 @@ internal static class KeelHoldPanel
       seenWidth=width;
       return;
     }
-    int columns=widen?inventory.GetWidth():8;
+    int columns=widen?inventory.GetWidth():HoldPanel.GameColumns;
     if(columns!=shownColumns)
     {
       float width=HoldPanel.Width(gameWidth,gui.m_containerGrid.m_elementSpace,columns);
@@ -104,7 +104,7 @@ internal static class KeelHoldPanel
     float local=gameScale.x!=0?current.localScale.x/gameScale.x:1f;
     float extent=local>0?(right-left)/local:right-left;
     var (factor,centred)=HoldPanel.Place(left,extent,root.rect.xMin,root.rect.xMax,
-      8f);
+      HoldPanel.ScreenMargin);
     var scale=gameScale*factor;
     if((current.localScale-scale).sqrMagnitude>1e-6f)current.localScale=scale;
     if(Mathf.Abs(centred)<0.5f||current.parent==null)return;
@@ -126,7 +126,7 @@ internal static class KeelHoldPanel
     if(rt==null)return;
     try
     {
-      if(!OwnedElsewhere&&shownColumns!=8)
+      if(!OwnedElsewhere&&shownColumns!=HoldPanel.GameColumns)
       {
         rt.sizeDelta=new Vector2(gameWidth,rt.sizeDelta.y);
         if(scroll!=null)

@@ -118,7 +118,7 @@ namespace ZalraRia.Keel.Runtime
                 foreach (ShipImportValue value in plan.ShipValues)
                 {
                     string nativeText = NativeText(value);
-                    var key = new ConfigDefinition("Ships", ShipFields.Key(value.Prefab, value.Field));
+                    var key = new ConfigDefinition(ShipFields.Section, ShipFields.Key(value.Prefab, value.Field));
                     if (config.Keys.Contains(key))
                     {
                         ConfigEntryBase entry = config[key];

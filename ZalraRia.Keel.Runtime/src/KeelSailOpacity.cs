@@ -327,9 +327,9 @@ namespace ZalraRia.Keel.Runtime
         private static readonly Color BoxColour = new Color(0f, 0f, 0f, 0.4f);
         private static readonly Color LabelColour = new Color(0.72f, 0.72f, 0.72f, 1f);
         private static Transform hudParent;
-        private static readonly TMP_Text[] lines = new TMP_Text[3];
-        private static readonly TMP_Text[] values = new TMP_Text[3];
-        private static readonly KitMeter[] meters = new KitMeter[2];
+        private static readonly TMP_Text[] lines = new TMP_Text[Lines];
+        private static readonly TMP_Text[] values = new TMP_Text[Lines];
+        private static readonly KitMeter[] meters = new KitMeter[Meters];
         private static (int X, int Y) placed = (-1, -1);
         private const int Width = 174;
         private const int LineHeight = 14;

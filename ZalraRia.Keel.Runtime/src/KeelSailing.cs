@@ -9,6 +9,7 @@ using System;
 using System.IO;
 using ZalraRia.Keel.Integration;
 using ZalraRia.Keel.Localization;
+using ZalraRia.Keel.Sailing;
 using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
 
@@ -21,7 +22,7 @@ public static class KeelSailing
     /// Level casts this number to a skill type. Register therefore throws instead of continuing
     /// when the definition produces any other id.
     /// </summary>
-    const int PinnedId = 1690349047;
+    const int PinnedId = SailingSkill.GameType;
 
     static MeadworksSkill skill;
     static Sprite embedded;
@@ -44,7 +45,7 @@ public static class KeelSailing
             log.Info("Sailing skill not registered: GrindstoneSkills runs its own Sailing.");
             return;
         }
-        var definition = new SkillDefinition("com.meadworks.keel", "meadworks_sailing", "Sailing", "Health of the ships you build, speed of the ships you steer, and how far you explore at sea.", icon: "skill_sailing", related: ["grindstone_sailing"]);
+        var definition = new SkillDefinition("com.meadworks.keel", SailingSkill.Identity, SailingSkill.Name, SailingSkill.Description, icon: "skill_sailing", related: [SailingSkill.ImportFrom]);
         // A mismatch is fatal here rather than registering under another number, because every
         // Level lookup goes through the pinned id.
         if (definition.Id!.Value != PinnedId)
@@ -103,7 +104,7 @@ public static class KeelSailing
     {
         try
         {
-            using var stream = typeof(KeelSailing).Assembly.GetManifestResourceStream("Keel.skill_sailing.png");
+            using var stream = typeof(KeelSailing).Assembly.GetManifestResourceStream(SailingSkill.IconResource);
             if (stream is null)
                 return null;
             var bytes = new byte[stream.Length];

@@ -7,7 +7,7 @@ namespace ZalraRia.Keel.Runtime
 {
     static class KeelWindSquare
     {
-        static readonly KitColumnSquare square = new(600, "keel_wind");
+        static readonly KitColumnSquare square = new(WindSquare.Rank, WindSquare.Id);
         static int shownPercent = int.MinValue;
         static string shownLanguage = "";
         static string shownValue = "";

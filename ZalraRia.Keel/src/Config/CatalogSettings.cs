@@ -21,9 +21,9 @@ namespace ZalraRia.Keel.Config
       Length = Shape(s, "Length", type.Length, "Bow-to-stern length relative to the vanilla " + HullName(type) + ".");
       Scale = Shape(s, "Scale", type.Scale, "Size of the whole ship in all three dimensions; Width and Length multiply on top.");
       // The hold's layout; a smaller configured hold never shrinks a non-empty hold.
-      CargoColumns = KeelSetting.Integer(s, "Cargo Columns", type.CargoColumns, 1, 12, SettingScope.ServerAuthoritative,
+      CargoColumns = KeelSetting.Integer(s, "Cargo Columns", type.CargoColumns, 1, HoldSize.MaxColumns, SettingScope.ServerAuthoritative,
         "Columns of the ship's hold. A smaller hold never deletes items: a non-empty hold is not shrunk.");
-      CargoRows = KeelSetting.Integer(s, "Cargo Rows", type.CargoRows, 1, 10, SettingScope.ServerAuthoritative,
+      CargoRows = KeelSetting.Integer(s, "Cargo Rows", type.CargoRows, 1, HoldSize.MaxRows, SettingScope.ServerAuthoritative,
         "Number of storage rows in this ship's hold.");
       SailColor = KeelSetting.Text(s, "Sail Color", type.SailColor, SettingScope.ServerAuthoritative,
         "Hex RRGGBB multiplied into the sail; FFFFFF leaves it as it is. Loaded ships change at once.",
@@ -68,6 +68,6 @@ namespace ZalraRia.Keel.Config
     static string HullName(ShipType type) => type.BaseHull == "Karve" ? "Karve" : "Longship";
 
     static KeelSetting<float> Shape(string section, string key, float value, string description) =>
-      KeelSetting.Number(section, key, value, 0.5f, 2f, SettingScope.ServerAuthoritative, description);
+      KeelSetting.Number(section, key, value, ShipShape.Minimum, ShipShape.Maximum, SettingScope.ServerAuthoritative, description);
   }
 }
