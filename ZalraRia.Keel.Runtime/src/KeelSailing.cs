@@ -49,7 +49,7 @@ public static class KeelSailing
         // A mismatch is fatal here rather than registering under another number, because every
         // Level lookup goes through the pinned id.
         if (definition.Id!.Value != PinnedId)
-            throw new InvalidOperationException($"CS1 gives Sailing the number {definition.Id.Value}, Keel pinned {PinnedId}.");
+            throw new InvalidOperationException($"The skill definition gives Sailing the number {definition.Id.Value}, Keel pinned {PinnedId}.");
         skill = MeadworksSkills.Register(definition, ShipIcon, KeelText.Translations);
     }
 

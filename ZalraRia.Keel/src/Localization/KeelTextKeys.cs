@@ -16,11 +16,11 @@ namespace ZalraRia.Keel.Localization
         public const string ImportDone = "import_done";
         public const string RecipeInvalid = "recipe_invalid";
 
-        // Under construction.
+        // Ship names.
         public const string RudderUse = "rudder_use";
         public const string StorageName = "storage_name";
 
-        // Sail gate.
+        // Pen gate.
         public const string GateOpen = "gate_open";
         public const string GateClose = "gate_close";
         public const string GateRefusedMoving = "gate_refused_moving";

@@ -74,7 +74,7 @@ namespace ZalraRia.Keel.Tuning
                 "Damage per second while capsized. 0 turns it off."),
             new ShipFieldSpec(ShipField.WeatherWear, true,
                 "On: the ship loses health in rain and with its hull under water, down to " +
-                "half health. Off by default (user decision 2026-10-07).",
+                "half health. Off by default.",
                 d => 0f, d => 0f, d => 1f),
             Absolute(ShipField.DamageTaken, d => 1f, 0f, 10f,
                 "Factor on every hit this ship takes. 1 is vanilla, 0 means no damage."),
